@@ -36,7 +36,7 @@ public class LogAnywhere : MonoBehaviour {
 	void Awake() {
 		if (filename == String.Empty)
 		{
-			string path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + _logPathOnDesktop;
+			string path = Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify) + _logPathOnDesktop;
 			Directory.CreateDirectory(path);
 			filename = path + "/" + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + "_debug.log";
 		}

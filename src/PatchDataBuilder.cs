@@ -70,9 +70,9 @@ public class PatchDataBuilder
 	}
 
 	/// <summary>
-	/// Maps each file's path relative to folderPath, with a leading separator, to the path as
-	/// enumerated. For example, ./CurrentVersion/Data/a.bin gives the key "/Data/a.bin" (on
-	/// Windows, "\Data\a.bin"). Keys from both build folders must match exactly for a file to count
+	/// Maps each file's path relative to folderPath, without a leading separator, to the path as
+	/// enumerated. For example, ./CurrentVersion/Data/a.bin gives the key "Data/a.bin" (on
+	/// Windows, "Data\a.bin"). Keys from both build folders must match exactly for a file to count
 	/// as unchanged.
 	/// </summary>
 	Dictionary<string, string> buildDictionary( string folderPath, bool isForBinary = false ) {
@@ -218,8 +218,8 @@ public class PatchDataBuilder
                 bool isException = false;
                 for (int i = 0; i < exceptionList.Count; ++i)
                 {
-                    // A plain string prefix match: an exclusion entry "\Data" also excludes
-                    // "\Database\x".
+                    // A plain string prefix match: an exclusion entry "Data" also excludes
+                    // "Database\x".
                     if (assetName.StartsWith(exceptionList[i]))
                     {
                         isException = true;

@@ -1,0 +1,6 @@
+/// <summary>One step of the launcher's update: which archive, and the version it brings.</summary>
+public class UpdateItem
+{
+    public UpdateItemT updateItemType;
+    public Version_Date versionDate;
+}
