@@ -48,8 +48,6 @@ public class UIButtonColor : MonoBehaviour
     public enum State
     {
         Normal,
-        Hover,
-        Pressed,
         Disabled
     }
 }

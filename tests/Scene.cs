@@ -36,14 +36,12 @@ sealed class Scene : IDisposable
     public void WaitFor(string text)
     {
         DateTime until = DateTime.Now.AddSeconds(60);
-        while (!Output.Contains(text))
+        while (!Output.Contains(text) && DateTime.Now < until && !process.WaitForExit(50))
         {
-            if (DateTime.Now > until || process.WaitForExit(50))
-            {
-                process.WaitForExit();
-                Assert.True(Output.Contains(text), "No \"" + text + "\" on the screen:\n" + Output);
-            }
         }
+        if (process.HasExited)
+            process.WaitForExit();
+        Assert.True(Output.Contains(text), "No \"" + text + "\" on the screen:\n" + Output);
     }
 
     public void Type(string line)
