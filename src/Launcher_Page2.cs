@@ -196,6 +196,12 @@ public class Launcher_Page2 : MonoBehaviour
                 updateUpdatingItem();
             }
         }
+        else
+        {
+            isAbortWithError = true;
+            msgString = "Unknown Error";
+            remainingTimeString = "Updating is aborted";
+        }
 
         isNeedUpdateState = true;
     }
@@ -283,6 +289,12 @@ public class Launcher_Page2 : MonoBehaviour
             Thread myThread = new Thread(new ThreadStart(patchWorker.doWork));          
             myThread.Start();
 
+        }
+        else
+        {
+            isAbortWithError = true;
+            msgString = "Unknown Error";
+            remainingTimeString = "Updating is aborted";
         }
 
         isNeedUpdateState = true;

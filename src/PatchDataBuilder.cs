@@ -163,9 +163,9 @@ public class PatchDataBuilder
             List<string> exceptionList = new List<string>(info.pathForExceptionList.Count);
             foreach (string entry in info.pathForExceptionList)
             {
-                // Normalises exclusion entries to this OS's separator so they can be
-                // prefix-matched against the dictionary keys, which use it too.
-                exceptionList.Add(entry.Replace("/", Path.DirectorySeparatorChar.ToString()).Replace("\\", Path.DirectorySeparatorChar.ToString()));
+                // Normalises exclusion entries to this OS's separator, without a leading one, so
+                // they can be prefix-matched against the dictionary keys, which have none either.
+                exceptionList.Add(entry.Replace("/", Path.DirectorySeparatorChar.ToString()).Replace("\\", Path.DirectorySeparatorChar.ToString()).TrimStart(Path.DirectorySeparatorChar));
             }
             string patchSavePath = patchFolderPath + newVersionInfo.version.ToString() + info.postfix;
 
@@ -234,7 +234,7 @@ public class PatchDataBuilder
                 }
 
                 bool sameFile = false;
-                if (newAsset.Length == oldAsset.Length)
+                if (oldFilePath != null && newAsset.Length == oldAsset.Length)
                 {
                     sameFile = true;
                     for (int i = 0; i < newAsset.Length; ++i)
@@ -297,6 +297,7 @@ public class PatchDataBuilder
         }
         catch
         {
+            hasError = true;
         }
         try
         {
@@ -304,6 +305,7 @@ public class PatchDataBuilder
         }
         catch
         {
+            hasError = true;
         }
 
         if (onChangedProgress != null)

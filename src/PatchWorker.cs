@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using Ionic.Zip;
 using UnityEngine;
@@ -106,16 +107,19 @@ public class PatchWorker
 
 	public void doWork()
 	{
+		Stream baseInput = null;
+		Stream newFileOutput = null;
+		ZipFile patchZip = null;
+		ZipFile patcherUpdateZip = null;
 		try 
 		{
 			MemoryStream ms;
-			Stream baseInput = null;
-			Stream newFileOutput = null;
-			ZipFile patchZip = new ZipFile (zipFilePath, System.Text.Encoding.UTF8);
-			var patcherUpdateZip = new ZipFile (Path.Combine (exportPath, k_PatcherUpdateFilename), System.Text.Encoding.UTF8);
+			patchZip = new ZipFile (zipFilePath, System.Text.Encoding.UTF8);
+			patcherUpdateZip = new ZipFile (Path.Combine (exportPath, k_PatcherUpdateFilename), System.Text.Encoding.UTF8);
 			var deletionList = new System.Collections.Generic.List<string> ();
 			var deletionListForPatcher = this.LoadPreviousDeletionListForPatcher(patcherUpdateZip);
-			var totalProgress = patchZip.Entries.Count;
+			// Only the entries that the loop below applies count towards the progress.
+			var totalProgress = patchZip.Entries.Count (e => !e.IsDirectory && e.FileName != PatchDataBuilder.DeletionFileName && !e.FileName.EndsWith (".DS_Store"));
 			var progressCounter = 0;
 
 			if (patchZip.ContainsEntry (PatchDataBuilder.DeletionFileName))
@@ -188,14 +192,14 @@ public class PatchWorker
 						
 				try
 				{
-					// A failed diff is only logged, and the file is still queued for swapping, so
-					// its .txt output may be partial.
+					// A failed diff fails the whole patch: nothing has been swapped in yet.
 					BsDiff.BinaryPatchUtility.Apply(baseInput, ()=>{ return new MemoryStream(ms.ToArray()); }, newFileOutput);
 					
 				}
 				catch(System.Exception e)
 				{
 					Debug.LogException (e);
+					throw;
 				}
 				
 
@@ -225,7 +229,7 @@ public class PatchWorker
 
 			// Swap protocol: each original is renamed to .iobak, each .txt result is moved into
 			// place, then the backups are deleted. On any failure the backups are moved back and
-			// the .txt files are removed. Everything in backupFileSet must be restorable.
+			// the .txt files are removed; a result already moved in gives way to its backup.
 			var backupFileSet = new System.Collections.Generic.HashSet<string>();
 			try
 			{
@@ -265,7 +269,11 @@ public class PatchWorker
 			{
 				foreach(var registeredFile in backupFileSet)
 				{
-					File.Move(registeredFile + ".iobak", registeredFile);
+					if (File.Exists (registeredFile + ".iobak"))
+					{
+						File.Delete (registeredFile);
+						File.Move(registeredFile + ".iobak", registeredFile);
+					}
 				}
 				foreach(var updateFile in updateFileList)
 				{
@@ -287,7 +295,14 @@ public class PatchWorker
 		catch (System.Exception e) 
 		{
 			Debug.LogException (e);
+			if (baseInput != null) baseInput.Close ();
+			if (newFileOutput != null) newFileOutput.Close ();
 			callback(false);
 		}	
+		finally
+		{
+			if (patchZip != null) patchZip.Dispose ();
+			if (patcherUpdateZip != null) patcherUpdateZip.Dispose ();
+		}
 	}
 }

@@ -14,8 +14,8 @@ public class PatcherPlatformInfo
 }
 
 /// <summary>
-/// Settings read from patcher_info.txt. If the file is absent, the defaults remain and
-/// PlatformInfoDic stays null, so anything that reads it would fail.
+/// Settings read from patcher_info.txt. If the file is absent, the defaults remain, the
+/// platform accessors give their hard-coded names, and PlatformInfoDic stays null.
 /// </summary>
 public class PatcherInfo
 {
@@ -251,7 +251,7 @@ public class PatcherInfo
             if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor)
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
                 {
                     return ppi.launcher;
                 }
@@ -260,7 +260,7 @@ public class PatcherInfo
             else
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
                 {
                     return ppi.launcher;
                 }
@@ -276,7 +276,7 @@ public class PatcherInfo
             if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor)
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
                 {
                     return ppi.executable;
                 }
@@ -285,7 +285,7 @@ public class PatcherInfo
             else
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
                 {
                     // Prefers the 64-bit section's executable if it exists on disk. If it does
                     // not, falls back to the Window32 section, and finally to "Studio.exe". The
@@ -314,7 +314,7 @@ public class PatcherInfo
             if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor)
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
                 {
                     return ppi.changePermissionDic;
                 }
@@ -324,7 +324,7 @@ public class PatcherInfo
             else
             {
                 PatcherPlatformInfo ppi;
-                if (m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
+                if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
                 {
                     return ppi.changePermissionDic;
                 }
@@ -338,7 +338,7 @@ public class PatcherInfo
         if (Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor)
         {
             PatcherPlatformInfo ppi;
-            if (m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
+            if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformMac, out ppi))
             {
                 return ppi.postfix;
             }
@@ -347,7 +347,7 @@ public class PatcherInfo
 		else if (is32bit)
         {
             PatcherPlatformInfo ppi;
-            if (m_platformInfoDic.TryGetValue(PlatformWindow32, out ppi))
+            if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformWindow32, out ppi))
             {
                 return ppi.postfix;
             }
@@ -356,7 +356,7 @@ public class PatcherInfo
         else
         {
             PatcherPlatformInfo ppi;
-            if (m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
+            if (m_platformInfoDic != null && m_platformInfoDic.TryGetValue(PlatformWindow, out ppi))
             {
                 return ppi.postfix;
             }

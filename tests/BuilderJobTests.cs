@@ -5,8 +5,8 @@ using Ionic.Zip;
 using Xunit;
 
 /// <summary>
-/// A release folder whose two builds differ by a changed, a new, a removed, an excluded and a
-/// patcher2 file, built once by the builder scene.
+/// A release folder whose two builds differ by a changed, a new, a removed, two excluded (one line
+/// with a leading separator) and a patcher2 file, built once by the builder scene.
 /// </summary>
 public class BuiltRelease
 {
@@ -15,7 +15,7 @@ public class BuiltRelease
 
     public BuiltRelease()
     {
-        Scene.Write(Folder + "/patcher_info.txt", "### platform: Window\n### postfix: _Win.zip\nConfig\n");
+        Scene.Write(Folder + "/patcher_info.txt", "### platform: Window\n### postfix: _Win.zip\nConfig\n/Logs\n");
         string version = "{\"version\":{\"version\":\"1.0.0\"},\"allInOneVersion\":{\"version\":\"1.0.0\"},\"lastlyUpdated\":{\"version\":\"1.0.0\"}}";
         foreach (string build in new[] { "OldVersion", "CurrentVersion" })
         {
@@ -28,6 +28,7 @@ public class BuiltRelease
         Scene.Write(Folder + "/OldVersion/removed.txt", "removed");
         Scene.Write(Folder + "/OldVersion/Config/c.ini", "mine=1");
         Scene.Write(Folder + "/CurrentVersion/Config/c.ini", "mine=2");
+        Scene.Write(Folder + "/CurrentVersion/Logs/l.txt", "log");
         Scene.Write(Folder + "/OldVersion/patcher2/p.dll", "patcher one");
         Scene.Write(Folder + "/CurrentVersion/patcher2/p.dll", "patcher two");
         Directory.CreateDirectory(Folder + "/Patch");
@@ -95,5 +96,18 @@ public class BuilderJobTests : IClassFixture<BuiltRelease>
             patcherUpdate["patcher2/p.dll"].Extract(patcher);
             Assert.Equal("patcher two", Encoding.UTF8.GetString(patcher.ToArray()));
         }
+    }
+
+    [Fact]
+    public void PatchWorkerFailsAndKeepsTheFileWhenADiffDoesNotFitIt()
+    {
+        string install = Scene.NewFolder() + "/";
+        Scene.Write(install + "Data/a.bin", "x");
+
+        bool? success = null;
+        new PatchWorker(release.Folder + "/Patch/1.0.1_Win.zip", install, isSuccess => success = isSuccess).doWork();
+
+        Assert.False(success);
+        Assert.Equal("x", File.ReadAllText(install + "Data/a.bin"));
     }
 }

@@ -91,6 +91,23 @@ public class LauncherJobTests : IClassFixture<ServedRelease>
     }
 
     [Fact]
+    public void AFailedDownloadOfTheAllInOneOrAPatchEndsInRetry()
+    {
+        foreach (bool installed in new[] { false, true })
+        {
+            string install = release.NewInstall();
+            Scene.Write(install + "/patcher_info.txt", "### platform: Window\n### postfix: _Gone.zip\n");
+            if (installed)
+                File.Copy(release.Release + "/OldOldVersion/version.txt", install + "/version.txt");
+            using (Scene launcher = new Scene("launcher", install))
+            {
+                launcher.WaitFor("[Label] Retry");
+                Assert.Contains("[MsgLabel] Unknown Error", launcher.Output);
+            }
+        }
+    }
+
+    [Fact]
     public void DamagedPatchEndsInRetryAndRetryCompletesOnceMended()
     {
         string install = release.NewInstall();

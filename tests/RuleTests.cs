@@ -62,11 +62,12 @@ public class PatcherInfoRuleTests : IDisposable
         Environment.CurrentDirectory = previousDirectory;
     }
 
-    /// <summary>Settings read from patcher_info.txt in a new working directory.</summary>
+    /// <summary>Settings read from patcher_info.txt in a new working directory (none when text is null).</summary>
     static PatcherInfo Read(string text)
     {
         string folder = Scene.NewFolder();
-        File.WriteAllText(folder + "/patcher_info.txt", text);
+        if (text != null)
+            File.WriteAllText(folder + "/patcher_info.txt", text);
         Environment.CurrentDirectory = folder;
         return (PatcherInfo)Activator.CreateInstance(typeof(PatcherInfo), true);
     }
@@ -98,5 +99,11 @@ public class PatcherInfoRuleTests : IDisposable
         Assert.Equal("_W32.zip", info.Postfix(true));
         Assert.Equal("Studio.exe", info.Executable);
         Assert.Null(info.ChangePermissionDic);
+
+        PatcherInfo none = Read(null);
+        Assert.Equal("_Win.zip", none.Postfix(false));
+        Assert.Equal("Launcher.exe", none.Launcher);
+        Assert.Equal("Studio.exe", none.Executable);
+        Assert.Null(none.ChangePermissionDic);
     }
 }
