@@ -15,7 +15,7 @@ public class PatchDataBuilder
 {
 	public delegate void StringFloatDelegate(string text, float percentage);
 	public delegate void FloatDelegate(float percentage);
-	public delegate void VoidDelete();
+	public delegate void VoidDelegate();
 	const string oldOldBuildFolderPath = "./OldOldVersion/";
 	const string oldBuildFolderPath = "./OldVersion/";
 	const string newBuildFolderPath = "./CurrentVersion/";
@@ -26,7 +26,7 @@ public class PatchDataBuilder
 
 	public StringFloatDelegate onChangedProgress;
 	public FloatDelegate onChangedProgress2;
-	public VoidDelete onCompleted;
+	public VoidDelegate onCompleted;
 
 	VersionInfoForClient oldVersionInfo;
 	public VersionInfoForClient OldVersionInfo { get { return oldVersionInfo; }}
