@@ -25,7 +25,7 @@ public class PatchDataBuilder
     public bool IsTerminated { get; set; }
 
 	public StringFloatDelegate onChangedProgress;
-	public FloatDelegate onChangedProgress2;
+	public FloatDelegate onChangedScanProgress;
 	public VoidDelegate onCompleted;
 
 	VersionInfoForClient oldVersionInfo;
@@ -111,9 +111,9 @@ public class PatchDataBuilder
 				ret.Add(adjustedPath, file);		
 			}
 
-            if (onChangedProgress2 != null)
+            if (onChangedScanProgress != null)
             {
-                onChangedProgress2.Invoke((1f * progressCounter) / progressCounterTotal);
+                onChangedScanProgress.Invoke((1f * progressCounter) / progressCounterTotal);
             }
 		}
 

@@ -42,7 +42,7 @@ public class PatchDataBuilderUI : MonoBehaviour {
 			isNeedUpdateUI = true;
 		}; 
 
-		patchDataBuilder.onChangedProgress2 += (float percent) => {
+		patchDataBuilder.onChangedScanProgress += (float percent) => {
 			percentage = percent;
 			isNeedUpdateUI = true;
 		}; 
