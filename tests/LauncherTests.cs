@@ -56,11 +56,11 @@ public class ServedRelease : IDisposable
     }
 }
 
-public class LauncherJobTests : IClassFixture<ServedRelease>
+public class LauncherTests : IClassFixture<ServedRelease>
 {
     readonly ServedRelease release;
 
-    public LauncherJobTests(ServedRelease release)
+    public LauncherTests(ServedRelease release)
     {
         this.release = release;
     }

@@ -36,11 +36,11 @@ public class BuiltRelease
     }
 }
 
-public class BuilderJobTests : IClassFixture<BuiltRelease>
+public class BuilderTests : IClassFixture<BuiltRelease>
 {
     readonly BuiltRelease release;
 
-    public BuilderJobTests(BuiltRelease release)
+    public BuilderTests(BuiltRelease release)
     {
         this.release = release;
     }
